@@ -1,0 +1,18 @@
+using SharpDX.Direct3D11;
+using VL.Core;
+using VL.Core.CompilerServices;
+using VL.Lib.Basics.Resources;
+
+namespace VL.HapPlayer
+{
+    public sealed class Initialization : AssemblyInitializer<Initialization>
+    {
+        protected override void RegisterServices(IVLFactory factory)
+        {
+            if (!factory.HasService<NodeContext, IResourceProvider<SharpDX.Direct3D11.Device>>())
+            {
+                factory.RegisterService((NodeContext nodeContext) => ResourceProvider.NewPooledPerApp(nodeContext, () => new Device(SharpDX.Direct3D.DriverType.Hardware, DeviceCreationFlags.VideoSupport | DeviceCreationFlags.BgraSupport)));
+            }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace ZenviNex.LanbeNia
+{
+    public delegate void MediaEventHandler(object sender, MediaEvent.Type type, MediaError error);
+}
