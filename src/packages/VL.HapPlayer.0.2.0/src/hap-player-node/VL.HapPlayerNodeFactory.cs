@@ -3,6 +3,8 @@ using VL.Core;
 using VL.Core.CompilerServices;
 using VL.Lib.Basics.Resources;
 
+[assembly: AssemblyInitializer(typeof(VL.HapPlayer.Initialization))]
+
 namespace VL.HapPlayer
 {
     public sealed class Initialization : AssemblyInitializer<Initialization>
