@@ -184,7 +184,7 @@ void *GetTexture(int id, int *dxgiFormat)
 {
     Media *m = &medias[id];
     int format = m->info.format;
-    *dxgiFormat = format == RGB ? 71 : format == Alpha ? 80 : format >= YUV420P ? 61 : 77;
+    *dxgiFormat = format == RGB ? 71 : format == Alpha ? 80 : format == YUV420P ? 61 : format > YUV420P ? 56 : 77;
     return m->uploaded ? &m->texture : NULL;
 }
 
