@@ -21,7 +21,7 @@ typedef struct {
     int state, loops, start, end, loopsDone, framedrop, uploaded, events[8], errors[8], head, tail;
     float speed;
     double position, clock;
-    void *texture, *conversionTarget;
+    void *texture;
 } Media;
 
 static Media medias[1024];
@@ -188,7 +188,7 @@ void *GetTexture(int id, int *dxgiFormat)
     return m->uploaded ? &m->texture : NULL;
 }
 
-void SetConversionTarget(int id, int pixelFormat, void *texture) { medias[id].conversionTarget = texture; }
+void SetConversionTarget(int id, int pixelFormat, void *texture) { }
 
 void SetAudioParams(int sampleFormat, int sampleRate, int bufferSize, int channels)
 {

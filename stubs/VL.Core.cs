@@ -1,5 +1,4 @@
-// Stand-in for the vvvv host's API (VL.Core): the node context, the host's service factory, and the
-// assembly initializer that the host finds through an assembly attribute and runs when it loads the assembly.
+// Stand-in for the vvvv host's API (VL.Core): node context, service factory, and the assembly initializer it runs on load.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

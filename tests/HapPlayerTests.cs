@@ -141,7 +141,7 @@ namespace VL.HapPlayer.Tests
             player.Dispose();
             AudioService.Engine.Settings.SampleRate = 22050;
             GetAudioParams(audioParams);
-            Assert.Equal((48000, true), (audioParams[1], texture.IsDisposed));
+            Assert.Equal((48000, true, MediaState.Closed), (audioParams[1], texture.IsDisposed, player.GetMedia().State));
         }
     }
 }

@@ -379,6 +379,9 @@ namespace VL.HapPlayer
             AudioService.Engine.Settings.SampleRateChanged -= AudioEngine_ParamsChanged;
             AudioService.Engine.Settings.BufferSizeChanged -= AudioEngine_ParamsChanged;
             ClearResources(clearColorConverter: true);
+            media.EventHandler -= eventHandler;
+            media.Close();
+            renderDrawContextHandle.Dispose();
         }
     }
 }
