@@ -71,7 +71,7 @@ namespace VL.HapPlayer
 
         public float Speed { get => media.PlaybackSpeed; set => media.PlaybackSpeed = value; }
 
-        public bool DoSeek { set { var nf = media.VideoNumFrames + 1; var cf = media.VideoCurrentFrame; var sf = SeekFrame; var ef = media.EndFrame; if (cf != sf && ef < nf) { media.SeekToFrame(sf); if (Play) media.Play(); } } }
+        public bool DoSeek { set { if (media.VideoCurrentFrame != SeekFrame && media.EndFrame < media.VideoNumFrames + 1) { media.SeekToFrame(SeekFrame); if (Play) media.Play(); } } }
 
         public bool Loop { get => media.Loops < 0; set { media.Loops = value ? -1 : 1; _loop = value; if (play) media.Play(); } }
         public int StartFrame { get => media.StartFrame; set { media.StartFrame = value; _startFrame = value; } }
