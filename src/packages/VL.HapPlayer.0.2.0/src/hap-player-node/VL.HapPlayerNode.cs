@@ -131,7 +131,7 @@ namespace VL.HapPlayer
                     };
 
                     // must recreate textures only on openAsync, must create textures sync on device (context!)
-                    eventHandler = (_1, _2, _3) => OnMediaEvent(_1, _2, _3);
+                    eventHandler = OnMediaEvent;
                     media.EventHandler += eventHandler;
 
                     var device3d11 = graphicsDevice.GetNativeDevice() as Device;
