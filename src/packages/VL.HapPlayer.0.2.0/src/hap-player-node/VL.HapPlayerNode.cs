@@ -286,11 +286,11 @@ namespace VL.HapPlayer
 
         void OnMediaEvent(object sender, MediaEvent.Type type, MediaError error)
         {
-            var mf = (Media)sender;
+            var senderMedia = (Media)sender;
 
             if (type == MediaEvent.Type.Destroyed)
             {
-                mf.EventHandler -= eventHandler;
+                senderMedia.EventHandler -= eventHandler;
                 eventHandler = null;
                 return;
             }
@@ -303,7 +303,7 @@ namespace VL.HapPlayer
             }
 
             if (type != MediaEvent.Type.Closed)
-                StateString = mf.State.ToString();
+                StateString = senderMedia.State.ToString();
 
             if (type == MediaEvent.Type.PlaybackErrorOccured || type == MediaEvent.Type.OpenFailed)
             {
