@@ -30,7 +30,7 @@ namespace VL.HapPlayer
             var nativeDevice = graphicsDevice.GetNativeDevice();
             if (nativeDevice is Device nativeD3D11Device)
             {
-                var multiThread = nativeD3D11Device.QueryInterface<global::SharpDX.Direct3D.DeviceMultithread>();
+                var multiThread = nativeD3D11Device.QueryInterface<DeviceMultithread>();
                 if (!multiThread.GetMultithreadProtected())
                     multiThread.SetMultithreadProtected(true);
             }
