@@ -40,7 +40,7 @@ namespace VL.HapPlayer
                 if (!isNativePluginInitialized)
                 {
                     NativeDll.Initialize();
-                    NativeDll.VVVVPluginLoad(GraphicsInterfaceDeviceType.Unknown, 0);
+                    NativeDll.VVVVPluginLoad(GraphicsInterfaceDeviceType.Unknown, IntPtr.Zero);
                     isNativePluginInitialized = true;
                 }
             }
