@@ -11,7 +11,7 @@ namespace VL.HapPlayer
     {
         protected override void RegisterServices(IVLFactory factory)
         {
-            if (!factory.HasService<NodeContext, IResourceProvider<SharpDX.Direct3D11.Device>>())
+            if (!factory.HasService<NodeContext, IResourceProvider<Device>>())
             {
                 factory.RegisterService((NodeContext nodeContext) => ResourceProvider.NewPooledPerApp(nodeContext, () => new Device(SharpDX.Direct3D.DriverType.Hardware, DeviceCreationFlags.VideoSupport | DeviceCreationFlags.BgraSupport)));
             }
